@@ -22,8 +22,10 @@ namespace FileUploadServ
                     // Wrapping the request filter decompresses the body before the service reads
                     // it.
                     request.Filter = new GZipStream(request.Filter, CompressionMode.Decompress);
-                    // The header is removed so later handlers do not decompress the body again.
-                    request.Headers.Remove("Content-Encoding");
+                    // The header is removed, where the pipeline lets it be changed, so later
+                    // handlers do not decompress the body again.
+                    if (HttpRuntime.UsingIntegratedPipeline)
+                        request.Headers.Remove("Content-Encoding");
                 }
             };
         }

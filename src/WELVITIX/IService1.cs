@@ -88,11 +88,10 @@ namespace WELVITIX
                 // the timestamp.
                 string fname = ToPlainFileName(Convert.ToString( WebOperationContext.Current.IncomingRequest.Headers["Filename"]));
 
-                // The stamp uses a 12-hour clock with minute precision and no AM/PM, so
-                // "report.gz" at 3:07 PM on 5 Jan 2024 gives "report_gz01_05_2024_03_07"; a second
-                // upload of the same name in that minute, or twelve hours later, overwrites the
-                // first.
-                string modname = fname.Replace(".", "_") + System.DateTime.Now.ToString("MM-dd-yyyy hh:mm").Replace(":", "_").Replace("-", "_").Replace(" ", "_");
+                // The stamp uses a 24-hour clock with minute precision, so "report.gz" at 3:07 PM
+                // on 5 Jan 2024 gives "report_gz01_05_2024_15_07"; a second upload of the same
+                // name in that minute overwrites the first.
+                string modname = fname.Replace(".", "_") + System.DateTime.Now.ToString("MM-dd-yyyy HH:mm").Replace(":", "_").Replace("-", "_").Replace(" ", "_");
                 string Path = ConfigurationManager.AppSettings["Filepath"] + modname + ".gz";
                 byte[] buffer;
                 int totalBytes = 0;
@@ -111,6 +110,7 @@ namespace WELVITIX
                     }
                 }
                 string path = ConfigurationManager.AppSettings["Filepath"] + modname + ".gz";
+                InsertMELVINIXFileDetails(path, fname);
 
                 return "File Uploaded Successfully. Thank You..!"; 
             }
@@ -163,14 +163,14 @@ namespace WELVITIX
                 DataTable dt = new DataTable();
                 
                 var root = x.Descendants().Select(p => p).First();
-                foreach (XElement xe in root.DescendantNodes())
+                foreach (XElement xe in root.Descendants())
                     dt.Columns.Add(new DataColumn(xe.Name.ToString(), typeof(string)));
 
                 var rows = x.Descendants(root.Name.ToString()).Select(p => p);
                 foreach (XElement xe in rows)
                 {
                     DataRow dr = dt.NewRow();
-                    foreach (XElement xe2 in xe.DescendantNodes())
+                    foreach (XElement xe2 in xe.Descendants())
                         dr[xe2.Name.ToString()] = xe2.Value;
                     dt.Rows.Add(dr);
                 }

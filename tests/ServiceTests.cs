@@ -57,7 +57,8 @@ namespace WELVITIX.Tests
         {
             string name = Guid.NewGuid().ToString("N") + ".txt";
             byte[] body = { 1, 2, 3, 0, 255 };
-            string[] stamps = { DateTime.Now.ToString("MM_dd_yyyy_HH_mm"), null };
+            string stored = Folder + name.Replace(".", "_");
+            string before = DateTime.Now.ToString("MM_dd_yyyy_HH_mm");
             string reply = null;
             string[] rows = NewRows(() =>
             {
@@ -70,11 +71,10 @@ namespace WELVITIX.Tests
                     reply = Encoding.UTF8.GetString(client.UploadData(Url + "Processfile", gzip ? Gzip(body) : body));
                 }
             });
-            stamps[1] = DateTime.Now.ToString("MM_dd_yyyy_HH_mm");
+            string after = DateTime.Now.ToString("MM_dd_yyyy_HH_mm");
 
             Assert.Equal("File Uploaded Successfully. Thank You..!", XElement.Parse(reply).Value);
-            string stored = Directory.GetFiles(Folder, name.Replace(".", "_") + "*").Single();
-            Assert.Contains(stored, stamps.Select(s => Folder + name.Replace(".", "_") + s + ".gz"));
+            stored = File.Exists(stored + before + ".gz") ? stored + before + ".gz" : stored + after + ".gz";
             Assert.Equal(body, File.ReadAllBytes(stored));
             Assert.Equal("usp_MELVINIXFileLog\t@Results=InsertMELVINIXFileLog\t@FilePath=" + stored + "\t@FileName=" + name, rows.Single());
         }

@@ -57,7 +57,7 @@ namespace WELVITIX.Tests
         {
             string name = Guid.NewGuid().ToString("N") + ".txt";
             byte[] body = { 1, 2, 3, 0, 255 };
-            string stored = Folder + name.Replace(".", "_");
+            string prefix = Folder + name.Replace(".", "_");
             string before = DateTime.Now.ToString("MM_dd_yyyy_HH_mm");
             string reply = null;
             string[] rows = NewRows(() =>
@@ -74,7 +74,7 @@ namespace WELVITIX.Tests
             string after = DateTime.Now.ToString("MM_dd_yyyy_HH_mm");
 
             Assert.Equal("File Uploaded Successfully. Thank You..!", XElement.Parse(reply).Value);
-            stored = File.Exists(stored + before + ".gz") ? stored + before + ".gz" : stored + after + ".gz";
+            string stored = File.Exists(prefix + before + ".gz") ? prefix + before + ".gz" : prefix + after + ".gz";
             Assert.Equal(body, File.ReadAllBytes(stored));
             Assert.Equal("usp_MELVINIXFileLog\t@Results=InsertMELVINIXFileLog\t@FilePath=" + stored + "\t@FileName=" + name, rows.Single());
         }

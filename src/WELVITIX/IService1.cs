@@ -124,7 +124,7 @@ namespace WELVITIX
                 using (var gZipStream = new GZipStream(new MemoryStream(input), CompressionMode.Decompress))
                 {
                     var buffer = new byte[4096];
-                    using (var billing = new MemoryStream())
+                    using (var output = new MemoryStream())
                     {
                         int n;
                         do
@@ -132,11 +132,11 @@ namespace WELVITIX
                             n = gZipStream.Read(buffer, 0, 4096);
                             if (n > 0)
                             {
-                                billing.Write(buffer, 0, n);
+                                output.Write(buffer, 0, n);
                             }
                         } while (n > 0);
 
-                        return billing.ToArray();
+                        return output.ToArray();
                     }
                 }
             }

@@ -94,7 +94,6 @@ namespace WELVITIX
                 string modname = fname.Replace(".", "_") + System.DateTime.Now.ToString("MM-dd-yyyy HH:mm").Replace(":", "_").Replace("-", "_").Replace(" ", "_");
                 string Path = ConfigurationManager.AppSettings["Filepath"] + modname + ".gz";
                 byte[] buffer;
-                int totalBytes = 0;
 
                 // FileMode.Create truncates any existing file with the same name.
                 using (FileStream fs = new FileStream(Path, FileMode.Create, FileAccess.ReadWrite))
@@ -106,11 +105,9 @@ namespace WELVITIX
                     while ((numBytesRead = stream.Read(buffer, 0, buffer.Length)) != 0)
                     {
                         fs.Write(buffer, 0, numBytesRead);
-                        totalBytes += numBytesRead;
                     }
                 }
-                string path = ConfigurationManager.AppSettings["Filepath"] + modname + ".gz";
-                InsertMELVINIXFileDetails(path, fname);
+                InsertMELVINIXFileDetails(Path, fname);
 
                 return "File Uploaded Successfully. Thank You..!"; 
             }
@@ -147,7 +144,6 @@ namespace WELVITIX
                 
                 using (StringReader stringReader = new StringReader(myXML))
                 {
-                    dsContent = new DataSet(); 
                     dsContent.ReadXml(stringReader, XmlReadMode.Fragment);                    
                 }
                 DataTable dtContent = dsContent.Tables[0];
@@ -179,11 +175,6 @@ namespace WELVITIX
             
             public void InsertMELVINIXFileDetails(string FilePath, string FileName)
             {
-
-                int loRet = 0;   
-                DataTable dtInputProp = new DataTable();
-
-
                 // Throws before the try if the MELVINIXServerString connection string is absent.
                 using (SqlConnection sqlConn = new SqlConnection(Convert.ToString(
                     System.Configuration.ConfigurationManager.ConnectionStrings["MELVINIXServerString"].ConnectionString)))
@@ -196,7 +187,7 @@ namespace WELVITIX
                         sqlCmd.Parameters.Add(new SqlParameter("@FilePath", FilePath));
                         sqlCmd.Parameters.Add(new SqlParameter("@FileName", FileName));
                         sqlConn.Open();
-                        loRet = sqlCmd.ExecuteNonQuery();
+                        sqlCmd.ExecuteNonQuery();
                     }
 
 

@@ -126,7 +126,7 @@ namespace WELVITIX
                         int n;
                         do
                         {
-                            n = gZipStream.Read(buffer, 0, 4096);
+                            n = gZipStream.Read(buffer, 0, buffer.Length);
                             if (n > 0)
                             {
                                 output.Write(buffer, 0, n);
@@ -158,11 +158,11 @@ namespace WELVITIX
             {              
                 DataTable dt = new DataTable();
                 
-                var root = x.Descendants().Select(p => p).First();
+                var root = x.Descendants().First();
                 foreach (XElement xe in root.Descendants())
                     dt.Columns.Add(new DataColumn(xe.Name.ToString(), typeof(string)));
 
-                var rows = x.Descendants(root.Name.ToString()).Select(p => p);
+                var rows = x.Descendants(root.Name.ToString());
                 foreach (XElement xe in rows)
                 {
                     DataRow dr = dt.NewRow();
